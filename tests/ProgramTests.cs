@@ -60,7 +60,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void RefusesAFolderWithoutTheGameAForgedSignatureAndAMissingArgument()
+    public void RefusesAFolderWithoutTheGameAForgedSignatureAMissingArgumentAndMissingArchives()
     {
         var noGame = Run("status", Game.Temp());
         Assert.Equal((1, "Select the folder containing CALLOFDRAGONS.exe."), (noGame.Code, noGame.Report.Result));
@@ -70,5 +70,7 @@ public class ProgramTests
         Assert.Equal((1, "Release signature is invalid."), (forged.Code, forged.Report.Result));
         Assert.Equal("story", Game.Text(game, Game.Story));
         Assert.Equal(2, Program.Main(["apply", game]));
+        Directory.Delete(Path.Combine(game, "CALLOFDRAGONS_Data"), true);
+        Assert.Equal(1, Run("status", game).Code);
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -27,7 +28,10 @@ public static class Program
         catch (Exception e) { result = e.Message; code = 1; }
         var exe = Path.Combine(args[1], "CALLOFDRAGONS.exe");
         var gameVersion = File.Exists(exe) ? FileVersionInfo.GetVersionInfo(exe).FileVersion ?? "" : "";
-        var report = new Report(args[0], Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "", gameVersion, release?.ReleaseId ?? engine?.Installed?.ReleaseId ?? "", engine?.Hashes() ?? new(), result, DateTimeOffset.Now);
+        var hashes = new Dictionary<string, string>(); var releaseId = release?.ReleaseId ?? "";
+        try { hashes = engine?.Hashes() ?? hashes; if (releaseId == "") releaseId = engine?.Installed?.ReleaseId ?? ""; }
+        catch (Exception) { } // Describe reads both as well: the result already says what went wrong
+        var report = new Report(args[0], Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "", gameVersion, releaseId, hashes, result, DateTimeOffset.Now);
         Console.WriteLine(JsonSerializer.Serialize(report, Release.Json));
         return code;
     }
